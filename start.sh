@@ -7,7 +7,7 @@ here=$(cd "$(dirname "$0")" && pwd)
 out="$here/src/bin/run"
 python3 -m http.server 8765 --bind 127.0.0.1 --directory "$here/stubs/server" >/dev/null 2>&1 &
 server=$!
-trap 'kill $server' EXIT
+trap 'kill $server 2>/dev/null' EXIT
 dotnet build "$here/src" -o "$out" -nologo -v q
 mkdir -p "$out/Program Files (x86)/CTIbackup"
 ln -sf "$here/src/conf.config" "$out/Program Files (x86)/CTIbackup/conf.config"
