@@ -12,15 +12,15 @@ namespace frmHCT.Tests
         private readonly string name = Guid.NewGuid().ToString().ToUpper();
         private readonly List<KeyValuePair<RegistryKey, string>> written = new List<KeyValuePair<RegistryKey, string>>();
 
-        private RegistryKey Write(RegistryKey root, string path)
-        {
-            written.Add(new KeyValuePair<RegistryKey, string>(root, path));
-            return root.CreateSubKey(path);
-        }
-
         private void Remember(RegistryKey root, string path)
         {
             written.Add(new KeyValuePair<RegistryKey, string>(root, path));
+        }
+
+        private RegistryKey Write(RegistryKey root, string path)
+        {
+            Remember(root, path);
+            return root.CreateSubKey(path);
         }
 
         public void Dispose()
