@@ -32,12 +32,12 @@ namespace frmHCT.Tests
         [Fact]
         public void TrustedSiteIsMissingThenRepairedWithHttpAndHttps()
         {
-            string site = name + ".example";
-            Remember(Registry.CurrentUser, Settings + @"ZoneMap\Domains\" + site);
+            string site = name + ".example", path = Settings + @"ZoneMap\Domains\" + site;
+            Remember(Registry.CurrentUser, path);
             Assert.False(Computer.IsRegeditTrustedsites(site));
             Assert.True(Computer.IsRegeditTrustedsites(site, true));
             Assert.True(Computer.IsRegeditTrustedsites(site));
-            RegistryKey key = Registry.CurrentUser.OpenSubKey(Settings + @"ZoneMap\Domains\" + site);
+            RegistryKey key = Registry.CurrentUser.OpenSubKey(path);
             Assert.Equal(2, key.GetValue("http"));
             Assert.Equal(2, key.GetValue("https"));
         }
@@ -45,11 +45,12 @@ namespace frmHCT.Tests
         [Fact]
         public void TrustedRangeIsMissingThenRepairedWithItsAddress()
         {
-            Remember(Registry.CurrentUser, Settings + @"ZoneMap\Ranges\" + name);
+            string path = Settings + @"ZoneMap\Ranges\" + name;
+            Remember(Registry.CurrentUser, path);
             Assert.False(Computer.IsRegeditTrustedsites(name, "127.0.0.1"));
             Assert.True(Computer.IsRegeditTrustedsites(name, "127.0.0.1", true));
             Assert.True(Computer.IsRegeditTrustedsites(name, "127.0.0.1"));
-            RegistryKey key = Registry.CurrentUser.OpenSubKey(Settings + @"ZoneMap\Ranges\" + name);
+            RegistryKey key = Registry.CurrentUser.OpenSubKey(path);
             Assert.Equal("127.0.0.1", key.GetValue(":Range"));
             Assert.Equal(2, key.GetValue("http"));
             Assert.Equal(2, key.GetValue("https"));

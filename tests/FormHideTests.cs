@@ -19,13 +19,13 @@ namespace frmHCT.Tests
         private readonly HttpListener server = new HttpListener();
         private string versionXml = "", noticeJson = "";
         private int noticeRequests;
+        private readonly string root = Path.Combine(Path.GetTempPath(), "frmHCT-" + Guid.NewGuid().ToString("N"));
 
         public FormHideTests()
         {
             // conf.config where GetConfigValue looks: "<ProgramFiles> (x86)\CTIbackup\conf.config".
-            string root = Path.Combine(Path.GetTempPath(), "frmHCT-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Path.Combine(root, "pf (x86)", "CTIbackup"));
-            File.WriteAllText(Path.Combine(root, "pf (x86)", "CTIbackup", "conf.config"),
+            string dir = Directory.CreateDirectory(Path.Combine(root, "pf (x86)", "CTIbackup")).FullName;
+            File.WriteAllText(Path.Combine(dir, "conf.config"),
                 "<configuration><appSettings>" +
                 "<add key=\"Url\" value=\"" + Prefix + "\" />" +
                 "<add key=\"HNCAprojectname\" value=\"frmHCT\" />" +
@@ -64,6 +64,7 @@ namespace frmHCT.Tests
             server.Close();
             foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
                 f.Invoke(new Action(f.Dispose));
+            Directory.Delete(root, true);
         }
 
         private static Form OpenForm(Func<Form, bool> match)
