@@ -115,6 +115,8 @@ namespace frmHCT
             } else {
                 res = true;
             }
+            if (keytrusted != null)
+                keytrusted.Close();
             reg.Close();
 
             return res;
@@ -144,6 +146,8 @@ namespace frmHCT
             } else {
                 res = true;
             }
+            if (keytrusted != null)
+                keytrusted.Close();
             reg.Close();
 
             return res;
@@ -164,7 +168,8 @@ namespace frmHCT
             if (keytrusted == null)
                 return false;
 
-            int value = (int)keytrusted.GetValue(strkey);
+            // A missing value reads as -1, which matches no expected setting.
+            int value = (int)keytrusted.GetValue(strkey, -1);
             bool res = false;
             int valueReg = 0;
             if (strkey == "120B")
@@ -175,6 +180,7 @@ namespace frmHCT
                 keytrusted.SetValue(strkey, valueReg);
             }
                 
+            keytrusted.Close();
             reg.Close();
 
             return res;
@@ -199,10 +205,12 @@ namespace frmHCT
             {
                 if (stemp == strCSPname)
                 {
+                    keytrusted.Close();
                     reg.Close();
                     return true; 
                 }
             }
+            keytrusted.Close();
             reg.Close();
 
             return false;
@@ -233,6 +241,8 @@ namespace frmHCT
                 else
                     res = false;
             }
+            if (keytrusted != null)
+                keytrusted.Close();
             reg.Close();
 
             return res;
@@ -262,14 +272,14 @@ namespace frmHCT
                         // Each allowed host is an empty subkey named after the address or domain,
                         // created from the root with the full path.
                         strpath = strpath + "\\AllowedDomains";
-                        reg.CreateSubKey(strpath);
-                        reg.CreateSubKey(strpath + "\\203.0.113.10");
-                        reg.CreateSubKey(strpath + "\\203.0.113.11");
-                        reg.CreateSubKey(strpath + "\\203.0.113.12");
-                        reg.CreateSubKey(strpath + "\\tax-portal.example");
-                        reg.CreateSubKey(strpath + "\\portal.tax-portal.example");
-                        reg.CreateSubKey(strpath + "\\service-hotline.example");
-                        reg.CreateSubKey(strpath + "\\tax-software.example");
+                        reg.CreateSubKey(strpath).Close();
+                        reg.CreateSubKey(strpath + "\\203.0.113.10").Close();
+                        reg.CreateSubKey(strpath + "\\203.0.113.11").Close();
+                        reg.CreateSubKey(strpath + "\\203.0.113.12").Close();
+                        reg.CreateSubKey(strpath + "\\tax-portal.example").Close();
+                        reg.CreateSubKey(strpath + "\\portal.tax-portal.example").Close();
+                        reg.CreateSubKey(strpath + "\\service-hotline.example").Close();
+                        reg.CreateSubKey(strpath + "\\tax-software.example").Close();
                         res = true;
                     }
                 } else {
@@ -278,6 +288,8 @@ namespace frmHCT
             } else {
                 res = true;
             }
+            if (keytrusted != null)
+                keytrusted.Close();
             reg.Close();
 
             return res;
@@ -304,6 +316,8 @@ namespace frmHCT
                 if (process != null && process.HasExited && process.ExitCode == 0) {
                     res = true;
                 }
+                if (process != null)
+                    process.Close();
             }
             catch (SystemException) {}
 
@@ -330,6 +344,8 @@ namespace frmHCT
                 if (process != null && process.HasExited && process.ExitCode == 0) {
                     res = true;
                 }
+                if (process != null)
+                    process.Close();
             }
             catch {}
 
@@ -348,7 +364,9 @@ namespace frmHCT
             };
             cpuCounter.NextValue();
             System.Threading.Thread.Sleep(1000);
-            return cpuCounter.NextValue();
+            float value = cpuCounter.NextValue();
+            cpuCounter.Close();
+            return value;
         }
 
         //获取操作系统的版本
@@ -379,6 +397,7 @@ namespace frmHCT
             if (string.IsNullOrEmpty(iEversion)) {
                 iEversion = (string)reg.GetValue("Version");
             }
+            reg.Close();
             return iEversion;
         }
 

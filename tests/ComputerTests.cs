@@ -63,6 +63,8 @@ namespace frmHCT.Tests
             Assert.False(Computer.IsRegeditIEaxtive("120B", true));
             Assert.True(Computer.IsRegeditIEaxtive("120B"));
             Assert.Equal(3, Registry.CurrentUser.OpenSubKey(Settings + @"Zones\2").GetValue("120B"));
+            Assert.False(Computer.IsRegeditIEaxtive("1201", true));
+            Assert.True(Computer.IsRegeditIEaxtive("1201"));
         }
 
         [Fact]
