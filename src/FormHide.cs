@@ -102,7 +102,8 @@ namespace frmHCT
 
         /// <summary>
         /// This runs on a worker thread started from Load. Any string difference in version, older
-        /// or newer, triggers the prompt, and every exception is swallowed.
+        /// or newer, triggers the prompt. A failed updater start is shown; every other exception
+        /// is swallowed.
         /// </summary>
         private void update()
         {
@@ -130,10 +131,14 @@ namespace frmHCT
                         {
                             Process.Start(strApp + "AutoUpdater.exe");
                         }
-                        catch (SystemException) { }
-                        // The form closes once the user accepts, even if the updater failed to
-                        // start.
-                        this.Close();
+                        catch (SystemException ex)
+                        {
+                            // The user is told, and the program keeps running.
+                            MeBox(ex.Message);
+                            return;
+                        }
+                        // Once the updater has started, the form is closed on its own thread.
+                        this.Invoke(new MessageBoxHandler(this.Close));
                     }
                 }
             }
@@ -186,19 +191,22 @@ namespace frmHCT
             {
                 if (notifyurl.Length > 0)
                 {
-                    string jsonInfo = new StreamReader(WebRequest.Create(notifyurl).GetResponse().GetResponseStream()).ReadToEnd().ToString();
+                    string jsonInfo;
+                    // Closing the reader closes the response stream and frees the connection.
+                    using (StreamReader reader = new StreamReader(WebRequest.Create(notifyurl).GetResponse().GetResponseStream()))
+                        jsonInfo = reader.ReadToEnd();
                     if (jsonInfo.Length > 0)
                     {
                         JObject obj = JObject.Parse(jsonInfo);
-                        string strType = obj["type"].ToString();
-                        string strTitle = obj["title"].ToString();
-                        string strDescription = obj["description"].ToString();
-                        string strLink = obj["link"].ToString();
-                        obj["pubtime"].ToString();
-                        string strId = obj["id"].ToString();
-                        // An alert appears only when the title and description are non-empty and
-                        // the type equals the configured project name. The previous alert is
-                        // disposed first, so only one is shown.
+                        string strType = obj["type"]?.ToString();
+                        string strTitle = obj["title"]?.ToString();
+                        string strDescription = obj["description"]?.ToString();
+                        string strLink = obj["link"]?.ToString();
+                        obj["pubtime"]?.ToString();
+                        string strId = obj["id"]?.ToString();
+                        // A missing key reads as null. An alert appears only when the title and
+                        // description are non-empty and the type equals the configured project
+                        // name. The previous alert is disposed first, so only one is shown.
                         if (!string.IsNullOrEmpty(strDescription) && !string.IsNullOrEmpty(strTitle) && strType == HNCAprojectname)
                         {
                             if (af != null)
@@ -212,7 +220,7 @@ namespace frmHCT
                     }
                 }
             }
-            catch (WebException ex)
+            catch (Exception ex) when (ex is WebException || ex is Newtonsoft.Json.JsonException)
             {
                 ex.StackTrace.ToString();
                 System.Diagnostics.Trace.WriteLine(ex.Message);

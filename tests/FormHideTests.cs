@@ -62,6 +62,7 @@ namespace frmHCT.Tests
         public void Dispose()
         {
             server.Close();
+            Control.CheckForIllegalCrossThreadCalls = false;
             foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
                 f.Invoke(new Action(f.Dispose));
             Directory.Delete(root, true);
@@ -120,6 +121,18 @@ namespace frmHCT.Tests
         }
 
         [Fact]
+        public void AnUnreadableNoticeIsPassedOverAndOneLackingKeysStillAlerts()
+        {
+            noticeJson = "{\"type\":";
+            new FormHide().Show();
+            Assert.True(PumpUntil(() => noticeRequests > 0));
+            PumpUntil(() => false, 500);
+            noticeJson = "{\"type\":\"frmHCT\",\"title\":\"维护通知\",\"description\":\"周六停机\"}";
+            new FormHide().Show();
+            Assert.True(PumpUntil(() => OpenForm(f => f is AlertForm) != null));
+        }
+
+        [Fact]
         public void ADifferentServedVersionPromptsAndYesClosesTheForm()
         {
             versionXml = "<AutoUpdater><UpdateVersion Version=\"1.0.0.1\" /></AutoUpdater>";
@@ -127,6 +140,8 @@ namespace frmHCT.Tests
             form.Show();
             Assert.True(PumpUntil(() => OpenForm(f => f.Text == "系统提示") != null));
             Form prompt = OpenForm(f => f.Text == "系统提示");
+            // As under a debugger: a form touched from another thread throws.
+            Control.CheckForIllegalCrossThreadCalls = true;
             prompt.Invoke(new Action(() => prompt.DialogResult = DialogResult.Yes));
             Assert.True(PumpUntil(() => form.IsDisposed));
         }
