@@ -202,7 +202,6 @@ namespace frmHCT
                         string strTitle = obj["title"]?.ToString();
                         string strDescription = obj["description"]?.ToString();
                         string strLink = obj["link"]?.ToString();
-                        obj["pubtime"]?.ToString();
                         string strId = obj["id"]?.ToString();
                         // A missing key reads as null. An alert appears only when the title and
                         // description are non-empty and the type equals the configured project
@@ -222,7 +221,6 @@ namespace frmHCT
             }
             catch (Exception ex) when (ex is WebException || ex is Newtonsoft.Json.JsonException)
             {
-                ex.StackTrace.ToString();
                 System.Diagnostics.Trace.WriteLine(ex.Message);
             }
         }
