@@ -69,7 +69,7 @@ namespace frmHCT
         public static string GetSysFilePath()
         {
             StringBuilder sb = new StringBuilder(260);
-            SHGetSpecialFolderPath(IntPtr.Zero, sb, 0x0029, false);
+            SHGetSpecialFolderPath(IntPtr.Zero, sb, (int)Environment.SpecialFolder.SystemX86, false);
             return sb.ToString();
         }
 
