@@ -195,22 +195,22 @@ namespace frmHCT
             if (IsSys64bit()==false)
                strpath = @"SOFTWARE\Microsoft\Cryptography\Defaults\Provider";
 
-            RegistryKey keytrusted = reg.OpenSubKey(strpath);
-            if (keytrusted == null)
+            RegistryKey keyProvider = reg.OpenSubKey(strpath);
+            if (keyProvider == null)
                 return false;
 
             // The match is exact and case-sensitive against the provider subkey names.
-            string[] strSubList = keytrusted.GetSubKeyNames();
+            string[] strSubList = keyProvider.GetSubKeyNames();
             foreach (string stemp in strSubList)
             {
                 if (stemp == strCSPname)
                 {
-                    keytrusted.Close();
+                    keyProvider.Close();
                     reg.Close();
                     return true; 
                 }
             }
-            keytrusted.Close();
+            keyProvider.Close();
             reg.Close();
 
             return false;
