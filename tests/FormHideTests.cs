@@ -15,7 +15,10 @@ namespace frmHCT.Tests
 {
     public class FormHideTests : IDisposable
     {
-        private const string Prefix = "http://127.0.0.1:8766/";
+        // A port for each test, so that an earlier test's update thread, still running, can't
+        // reach this test's server.
+        private static int lastPort = 8765;
+        private readonly string Prefix = "http://127.0.0.1:" + Interlocked.Increment(ref lastPort) + "/";
         private readonly HttpListener server = new HttpListener();
         private string versionXml = "", noticeJson = "";
         private int noticeRequests;
@@ -140,9 +143,15 @@ namespace frmHCT.Tests
             form.Show();
             Assert.True(PumpUntil(() => OpenForm(f => f.Text == "系统提示") != null));
             Form prompt = OpenForm(f => f.Text == "系统提示");
-            // As under a debugger: a form touched from another thread throws.
-            Control.CheckForIllegalCrossThreadCalls = true;
-            prompt.Invoke(new Action(() => prompt.DialogResult = DialogResult.Yes));
+            // As under a debugger: a form touched from another thread throws. Mono itself touches
+            // forms across threads while the prompt's loop starts and its first window events are
+            // read, so the check is set after that, from within the prompt's loop.
+            PumpUntil(() => false, 500);
+            prompt.Invoke(new Action(() =>
+            {
+                Control.CheckForIllegalCrossThreadCalls = true;
+                prompt.DialogResult = DialogResult.Yes;
+            }));
             Assert.True(PumpUntil(() => form.IsDisposed));
         }
 
